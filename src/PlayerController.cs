@@ -3,7 +3,6 @@ using System.Collections;
 
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 using DG.Tweening;
 
@@ -212,18 +211,18 @@ public class PlayerController : Singleton<PlayerController>
 		}
 		
 		// Throw.
-		else if (Input.GetButtonDown("Throw") || (Input.GetAxisRaw("Trigger") > 0.0f))
+		else if (Input.GetButtonDown("Throw") || (Input.GetAxisRaw("Trigger") > 0.0f && !Throwing))
 		{
-			// An untouched trigger reads 0, which also satisfies the release branch, so Throw is
-			// only entered there while Throwing is true.
+			// A held trigger only starts the warm-up; holding it keeps the warm-up going.
 			if (CanWarmupThrow)
 			{
 				ThrowWarmup();
 			}
 			else { Throw(); }
 		}
-		else if (Input.GetButtonUp("Throw") || Mathf.Approximately(Input.GetAxisRaw("Trigger"), 0.0f))
+		else if (Input.GetButtonUp("Throw") || (Mathf.Approximately(Input.GetAxisRaw("Trigger"), 0.0f) && !Input.GetButton("Throw")))
 		{
+			// An untouched trigger reads 0, so the release counts only while Throw is not held.
 			if (Throwing) Throw();
 		}
 		
@@ -770,7 +769,7 @@ public class PlayerController : Singleton<PlayerController>
 		if (IsGrabbingChain && ChainWindInWhenDropped)
 		{
 			Chain chain = _chainGrabbed.Chain;
-			chain.Wind(direction: 5, isAuto: false, delay: 5.0f);
+			chain.Wind(targetLength: 5, autoRemove: false, duration: 5.0f);
 		}
 		
 		Grabbed.Drop();
@@ -857,7 +856,7 @@ public class PlayerController : Singleton<PlayerController>
 	private void StartWindingChain()
 	{
 		Chain chain = _chainGrabbed.Chain;
-		chain.Wind(direction: 1, isAuto: true, delay: 0.0f);
+		chain.Wind(targetLength: 1, autoRemove: true, duration: 0.0f);
 		StartCoroutine(WindingRoutine(chain));
 	}
 	

@@ -43,8 +43,8 @@ public class PlayerStepSounds : MonoBehaviour
 		{
 			_step = Singleton<ObjectPool>.Instance.GetObject(StepEffectPrefab, true, false);
 			// Parenting to the ground body keeps the effect on moving islands; static ground has
-			// no body, so Ground is null there.
-			_step.transform.parent = player.Ground.transform;
+			// no body, so the effect is left without a parent there.
+			_step.transform.parent = (player.Ground) ? player.Ground.transform : null;
 			_step.transform.position = transform.position;
 		}
 		

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class Damageable : MonoBehaviour
+{
+	public float Health = 100.0f;
+}
