@@ -57,9 +57,13 @@ public class JobTests
   {
     var player = Game.Start();
     Game.Play("1 Jump", "15");
+    var tapped = player.Body.velocity.y;
     Assert.True(player.transform.position.y > 1.5f);
     Assert.False(player.Grounded);
     Assert.StartsWith("JumpEffect", AudioSource.LastPlayed.name);
+    player = Game.Start();
+    Game.Play("16 Jump");
+    Assert.True(player.Body.velocity.y > tapped + 0.2f);
   }
 
   [Fact]
@@ -109,6 +113,9 @@ public class JobTests
     Assert.Equal("Mainland", chain.TailAnchor.name);
     Assert.Same(chain.TailAnchor, relayedTail);
     Assert.True(chain.Sticker.StuckEffectSpawner.activeSelf);
+    Game.Play("1 Interact");
+    var link = Assert.IsType<ChainLinkGrabbable>(player.Grabbed);
+    Assert.True(link.Link.IsStuckToPlayer);
   }
 
   [Fact]

@@ -41,9 +41,16 @@ public class RuleTests
   }
 
   [Fact]
-  public void ThrowTapCancelAndNoWarmup()
+  public void ThrowTriggerTapCancelAndNoWarmup()
   {
     var player = Game.Start();
+    Game.Play("30 Trigger=1");
+    Assert.True(player.Throwing);
+    Game.Play("1");
+    Assert.False(player.Throwing);
+    Assert.NotNull(Object.FindObjectOfType<Chain>());
+
+    player = Game.Start();
     Game.Play("1 Throw", "1");
     Assert.Equal(player.ThrowMaxSpeed, Object.FindObjectOfType<Chain>().GetComponent<Rigidbody>().velocity.magnitude, 2);
 
