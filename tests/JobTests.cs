@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Reflection;
-using Kino;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Xunit;
 
