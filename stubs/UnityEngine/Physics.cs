@@ -153,7 +153,8 @@ namespace UnityEngine
     /// <summary>Integrates bodies (a body's world pose is its own, not its parent's), holds fixed joints, resolves contacts.</summary>
     internal static void Step(float dt)
     {
-      var bodies = Object.FindObjectsOfType<Rigidbody>().Where(b => !b.isKinematic).OrderBy(b => Depth(b.transform)).ToArray();
+      var all = Object.FindObjectsOfType<Rigidbody>();
+      var bodies = all.Where(b => !b.isKinematic).OrderBy(b => Depth(b.transform)).ToArray();
       var next = new Vector3[bodies.Length];
       for (var i = 0; i < bodies.Length; i++)
       {
@@ -164,7 +165,7 @@ namespace UnityEngine
         body.velocity *= Mathf.Clamp01(1 - body.drag * dt);
         next[i] = body.position + body.velocity * dt;
       }
-      foreach (var body in Object.FindObjectsOfType<Rigidbody>())
+      foreach (var body in all)
         body.force = Vector3.zero;
       for (var i = 0; i < bodies.Length; i++)
         bodies[i].position = next[i];
@@ -173,18 +174,18 @@ namespace UnityEngine
         joint.Hold();
 
       var colliders = Object.FindObjectsOfType<Collider>();
+      var attached = colliders.Select(c => c.attachedRigidbody).ToArray();
       var now = new HashSet<(Collider, Collider)>();
       for (var i = 0; i < colliders.Length; i++)
         for (var j = i + 1; j < colliders.Length; j++)
-          Contact(colliders[i], colliders[j], now);
+          Contact(colliders[i], attached[i], colliders[j], attached[j], now);
       touching = now;
     }
 
     static int Depth(Transform t) => t.parent == null ? 0 : 1 + Depth(t.parent);
 
-    static void Contact(Collider a, Collider b, HashSet<(Collider, Collider)> now)
+    static void Contact(Collider a, Rigidbody bodyA, Collider b, Rigidbody bodyB, HashSet<(Collider, Collider)> now)
     {
-      Rigidbody bodyA = a.attachedRigidbody, bodyB = b.attachedRigidbody;
       bool dynamicA = bodyA && !bodyA.isKinematic, dynamicB = bodyB && !bodyB.isKinematic;
       if (!a || !b || (!dynamicA && !dynamicB) || a.transform.root == b.transform.root || Jointed(bodyA, bodyB) || Jointed(bodyB, bodyA))
         return;
