@@ -126,6 +126,7 @@ public static class IslandScene
 		Body(go, 0.1f);
 		Sphere(go, 0.1f, GrabLayer);
 		var link = go.AddComponent<ChainLink>();
+		link.Next = Make("Next", go.transform, Vector3.back * 0.2f).transform;
 		link.Joint = go.AddComponent<CharacterJoint>();
 		var grabbable = go.AddComponent<ChainLinkGrabbable>();
 		grabbable.Link = link;

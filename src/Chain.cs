@@ -295,8 +295,8 @@ public class Chain : ChainLink
 
   Transform GetLinkParent()
   {
-    // The first link hangs from Next; each later one hangs from the current last link.
-    return LastLink ? LastLink.transform : Next;
+    // The first link hangs from Next; each later one hangs from the current last link's Next.
+    return LastLink ? LastLink.Next : Next;
   }
 
   /// <summary>

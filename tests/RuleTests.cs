@@ -75,6 +75,7 @@ public class RuleTests
     Assert.Equal(1, chain.LinkCount);
     chain.SetLength(99);
     Assert.Equal(chain.MaxLinks, chain.LinkCount);
+    Assert.Equal(chain.Links[1].Next.position.ToString(), chain.Links[2].transform.position.ToString());
 
     var mainland = GameObject.Find("Mainland");
     var last = chain.LastLink;
