@@ -349,7 +349,7 @@ public class Chain : ChainLink
   public ChainLink OtherEnd(ChainLink link)
   {
     // The head maps to the last link, and any other link maps to the head.
-    return link == this ? LastLink : (ChainLink) this;
+    return link == this ? LastLink : this;
   }
   
   IEnumerator AutoCleanupRoutine()

@@ -279,7 +279,7 @@ public class PlayerController : Singleton<PlayerController>
 	{
 		// A zero-length sphere cast only tests overlap at the player's position, so
 		// GroundedDistance acts as the radius of the test.
-		Grounded = (Physics.SphereCastNonAlloc(transform.position, GroundedDistance, Vector3.down, _groundHits, 0.0f, (int)GroundedMask) > 0);
+		Grounded = (Physics.SphereCastNonAlloc(transform.position, GroundedDistance, Vector3.down, _groundHits, 0.0f, GroundedMask) > 0);
 		// Ground colliders are often children, so the search walks up to the nearest ancestor that
 		// has a Rigidbody; static ground gives null.
 		_groundedBody = (Grounded) ? GetRigidbodyInHierarchy(_groundHits[0].transform) : null;
@@ -719,7 +719,7 @@ public class PlayerController : Singleton<PlayerController>
 		if (!projectile) return;
 		
 		Vector3 velocity = Emitter.TransformDirection(Vector3.forward * speed);
-		projectile.GetComponent<Rigidbody>().velocity = velocity;
+		projectile.velocity = velocity;
 
 		// Recoil.
 		Body.AddForce(velocity * projectile.mass * ThrowRecoilReductionFactor);
