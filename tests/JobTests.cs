@@ -32,11 +32,11 @@ static class Game
   }
 }
 
-/// <summary>One test a job of ../shared/jobs.md, numbered as there.</summary>
+/// <summary>One test for each job of ../shared/jobs.md.</summary>
 public class JobTests
 {
   [Fact]
-  public void Job01_MoveAndLook()
+  public void MoveAndLook()
   {
     var player = Game.Start();
     Game.Play("60 Vertical=1 Sprint Look_X=1 Look_Y=-1");
@@ -51,7 +51,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job02_Jump()
+  public void Jump()
   {
     var player = Game.Start();
     Game.Play("1 Jump", "15");
@@ -65,7 +65,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job03_GrabAndDrop()
+  public void GrabAndDrop()
   {
     var player = Game.Start();
     var box = GameObject.Find("Box");
@@ -78,7 +78,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job04_ChargeAndThrow()
+  public void ChargeAndThrow()
   {
     var player = Game.Start();
     var thrown = 0;
@@ -97,7 +97,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job05_ChainSticksAndRelays()
+  public void ChainSticksAndRelays()
   {
     var player = Game.Start();
     GameObject relayedHead = null, relayedTail = null;
@@ -117,7 +117,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job06_Winch()
+  public void Winch()
   {
     var player = Game.Start();
     var chain = Game.ThrowChain();
@@ -133,7 +133,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job07_WindInAndRemove()
+  public void WindInAndRemove()
   {
     var player = Game.Start();
     var chain = Game.ThrowChain();
@@ -150,7 +150,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job08_RespawnOnLastIsland()
+  public void RespawnOnLastIsland()
   {
     var player = Game.Start();
     player.Body.position = new Vector3(0, 3, 18);
@@ -167,7 +167,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job09_Victory()
+  public void Victory()
   {
     var player = Game.Start();
     player.Body.position = new Vector3(0, 20, 0);
@@ -179,7 +179,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job10_PauseAndResume()
+  public void PauseAndResume()
   {
     var player = Game.Start();
     Game.Play("1 Escape", "80 Vertical=1");
@@ -194,7 +194,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job11_FollowCamera()
+  public void FollowCamera()
   {
     var player = Game.Start();
     Game.Play("100 Vertical=1");
@@ -205,7 +205,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job12_Sound()
+  public void Sound()
   {
     var player = Game.Start();
     Assert.Null(AudioSource.LastPlayed);
@@ -216,7 +216,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job13_Obscurance()
+  public void Obscurance()
   {
     var player = Game.Start();
     var blits = Graphics.Log.Where(c => c.call == "Blit").ToList();
@@ -228,7 +228,7 @@ public class JobTests
   }
 
   [Fact]
-  public void Job14_ObjectPoolReuses()
+  public void ObjectPoolReuses()
   {
     var player = Game.Start();
     Game.Play("1 Jump", "1");
